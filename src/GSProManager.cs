@@ -792,7 +792,7 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
         {
             m_ClubSel -= (m_ClubSel - 3) * 2;
         }
-        else if(!isSwingStickDRIR && m_ClubSel != 3)
+        else if(!isSwingStickDRIR && m_ClubSel != 7)
         {
             m_ClubSel += (3 - m_ClubSel) * 2;
         }

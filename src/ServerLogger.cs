@@ -5,6 +5,7 @@ using UnityEngine.Networking;
 
 public class ServerLogger : MonoBehaviour
 {
+    [SerializeField]
     private string url = "https://stats.example/v1/device";
 
     [SerializeField]
