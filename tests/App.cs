@@ -21,17 +21,21 @@ using Xunit;
 public sealed class App : IDisposable
 {
     private readonly StringWriter m_Output = new StringWriter();
-    private readonly TextWriter m_Console = Console.Out;
+    private readonly TextWriter m_Console = Console.Out, m_Synchronized;
     public readonly int GSProPort = FreePort(), StatsPort = FreePort();
     public OpenConnectServer Sim;
 
     public GSProScene Scene => Program.Scene;
-    public string Output => m_Output.ToString();
+    public string Output
+    {
+        get { lock (m_Synchronized) { return m_Output.ToString(); } }
+    }
     public string Log => Scene.ConsoleText.text;
 
     public App(bool gspro = true)
     {
-        Console.SetOut(TextWriter.Synchronized(m_Output));
+        // Written under the lock of the synchronized writer, which Output reads under too.
+        Console.SetOut(m_Synchronized = TextWriter.Synchronized(m_Output));
         Sim = gspro ? new OpenConnectServer(GSProPort) : null;
         Program.RegisterScenes(GSProPort, $"http://127.0.0.1:{StatsPort}/v1/device");
         GSProScene previous = Scene;
