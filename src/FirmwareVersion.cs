@@ -12,9 +12,8 @@ public class FirmwareVersion
 
 
     /// <summary>
-    /// Flags are true when LM is at or below the given version; CompareVersions returns 1 when
-    /// current is lower, so "&lt;= 0" means equal or higher... here 1.6.18 vs 1.6.0 compares as
-    /// equal.
+    /// Flags are true when LM is at or above the given version; CompareVersions returns 1 when
+    /// current is lower, so "&lt;= 0" means equal or higher.
     /// </summary>
     public FirmwareVersion(string mmi, string lm)
     {
@@ -31,7 +30,7 @@ public class FirmwareVersion
     {
         this.OS = os;
 
-        // Spin mode needs LM at least 1.8 and OS at most 1.1.
+        // Spin mode needs LM at least 1.8.23 and OS at least 1.1.
         UseSpinMode = (CompareVersions(this.LM, "1.8.23") <= 0) && !(CompareVersions(os, "1.1") > 0) ;
     }
 
@@ -47,8 +46,8 @@ public class FirmwareVersion
     }
 
     /// <summary>
-    /// Returns 1 if current is older, -1 if newer, 0 if equal; only the first two parts count, e.g.
-    /// "1.8.5" equals "1.8.23". Missing parts count as 0, and a non-numeric part throws from
+    /// Returns 1 if current is older, -1 if newer, 0 if equal; every part counts, e.g. "1.8.5" is
+    /// older than "1.8.23". Missing parts count as 0, and a non-numeric part throws from
     /// int.Parse.
     /// </summary>
     public static int CompareVersions(string current, string requird)
@@ -56,7 +55,7 @@ public class FirmwareVersion
         string[] _current = current.Split('.');
         string[] _requird = requird.Split('.');
 
-        for (int i = 0; i < 2; i++)
+        for (int i = 0; i < Math.Max(_current.Length, _requird.Length); i++)
         {
             int v1 = (i < _current.Length) ? int.Parse(_current[i]) : 0;
             int v2 = (i < _requird.Length) ? int.Parse(_requird[i]) : 0;

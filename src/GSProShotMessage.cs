@@ -93,7 +93,7 @@ public class GSProShotMessage : IGSProMessageHandler
         {
             cancellationToken.ThrowIfCancellationRequested();
 
-            await Task.Delay(150);
+            await Task.Delay(150, cancellationToken);
         }
 
         Debug.Log("[##] Couldn't get a ack message from GSPro. Retry send shot message!");

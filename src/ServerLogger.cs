@@ -34,7 +34,7 @@ public class ServerLogger : MonoBehaviour
 
         body.Add(new MultipartFormDataSection($"cn=gspro&sn={uuid}"));
 
-        UnityWebRequest www = UnityWebRequest.Post(url, body);
+        using UnityWebRequest www = UnityWebRequest.Post(url, body);
         yield return www.SendWebRequest();
 
         // Both outcomes log the same line, so the log does not show whether the post succeeded.

@@ -252,7 +252,7 @@ public class JobTests
     [Fact]
     public void J16_FirmwareFlagsFollowTheVersions()
     {
-        FirmwareVersion lm15 = new FirmwareVersion("2.0", "1.5.99"), lm16 = new FirmwareVersion("2.0", "1.6"), lm18 = new FirmwareVersion("2.0", "1.8.0");
+        FirmwareVersion lm15 = new FirmwareVersion("2.0", "1.5.99"), lm16 = new FirmwareVersion("2.0", "1.6.18"), lm18 = new FirmwareVersion("2.0", "1.8.23");
         lm16.SetOSVersion("1.1");
         Assert.Equal((false, false, true, false, false), (lm15.UseValidFlag, lm15.UseClubState, lm16.UseValidFlag, lm16.UseClubState, lm16.UseSpinMode));
         Assert.Equal(new[] { false, true, true }, new[] { "1.0.9", "1.1", "1.2" }.Select(os =>
@@ -260,7 +260,7 @@ public class JobTests
             lm18.SetOSVersion(os);
             return lm18.UseValidFlag && lm18.UseClubState && lm18.UseSpinMode;
         }));
-        Assert.Equal((0, 0), (FirmwareVersion.CompareVersions("1.8.5", "1.8.23"), FirmwareVersion.CompareVersions("2", "2.0")));
+        Assert.Equal((1, 0), (FirmwareVersion.CompareVersions("1.8.5", "1.8.23"), FirmwareVersion.CompareVersions("2", "2.0")));
 
         lm18.Reset();
         Assert.Equal(("", "", "", false, false, false), (lm18.MMI, lm18.LM, lm18.OS, lm18.UseValidFlag, lm18.UseClubState, lm18.UseSpinMode));

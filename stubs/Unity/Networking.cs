@@ -1,5 +1,6 @@
 // Stand-in for the Unity engine's UnityEngine.Networking: a real multipart POST through HttpClient,
 // with only the members this app calls. It is not the engine.
+using System;
 using System.Collections.Generic;
 using System.Net.Http;
 using System.Text;
@@ -18,7 +19,7 @@ namespace UnityEngine.Networking
         public MultipartFormDataSection(string data) => sectionData = Encoding.UTF8.GetBytes(data);
     }
 
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         private static readonly HttpClient s_Client = new HttpClient();
         private readonly MultipartFormDataContent m_Form = new MultipartFormDataContent();
@@ -27,6 +28,8 @@ namespace UnityEngine.Networking
         public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         public Result result { get; private set; }
+
+        public void Dispose() => m_Form.Dispose();
 
         public static UnityWebRequest Post(string uri, List<IMultipartFormSection> multipartFormSections)
         {
