@@ -50,15 +50,15 @@ public class FirmwareVersion
     /// older than "1.8.23". Missing parts count as 0, and a non-numeric part throws from
     /// int.Parse.
     /// </summary>
-    public static int CompareVersions(string current, string requird)
+    public static int CompareVersions(string current, string required)
     {
         string[] _current = current.Split('.');
-        string[] _requird = requird.Split('.');
+        string[] _required = required.Split('.');
 
-        for (int i = 0; i < Math.Max(_current.Length, _requird.Length); i++)
+        for (int i = 0; i < Math.Max(_current.Length, _required.Length); i++)
         {
             int v1 = (i < _current.Length) ? int.Parse(_current[i]) : 0;
-            int v2 = (i < _requird.Length) ? int.Parse(_requird[i]) : 0;
+            int v2 = (i < _required.Length) ? int.Parse(_required[i]) : 0;
 
             if (v1 < v2)
             {

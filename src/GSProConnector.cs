@@ -77,7 +77,7 @@ public class GSProConnector : MonoBehaviour
 
     private void OnConnectionStateChanged(bool isConnected)
     {
-        m_Received.Enqueue(handler => handler.OnTCPCOnnectionStateChanged(isConnected));
+        m_Received.Enqueue(handler => handler.OnTCPConnectionStateChanged(isConnected));
     }
 
     /// <summary>

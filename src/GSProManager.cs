@@ -117,7 +117,7 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
     /// Metres per second to miles per hour, e.g. 40 m/s * 2.23694 = 89.48 mph.
     /// </summary>
     private readonly float k_ms2mph = 2.23694f;
-    private Coroutine bleScanTimeCouroutine;
+    private Coroutine bleScanTimeCoroutine;
 
     /// <summary>
     /// Key is the simulator's club code; the value holds a club type, a real selector, a virtual
@@ -178,7 +178,7 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
             APIversion = m_GSProConnector.k_APIversion
         };
         m_ShotData.ShotNumber = m_ShotNumber;
-        m_ShotData.BallData = new BalllData();
+        m_ShotData.BallData = new BallData();
         m_ShotData.ClubData = new ClubData();
         m_ShotData.ShotDataOptions = new ShotDataOptions();
 
@@ -303,9 +303,9 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
 
         // The first scan result cancels the 10-second timeout, so scanning then continues until
         // stopped by hand.
-        if (bleScanTimeCouroutine != null)
+        if (bleScanTimeCoroutine != null)
         {
-            StopCoroutine(bleScanTimeCouroutine);
+            StopCoroutine(bleScanTimeCoroutine);
         }
     }
 
@@ -495,7 +495,7 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
     #endregion
 
     #region Gspro Message
-    public void OnTCPCOnnectionStateChanged(bool isConnected)
+    public void OnTCPConnectionStateChanged(bool isConnected)
     {
         UpdateGSProCircleColor(isConnected);
 
@@ -566,10 +566,10 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
             UpdateConsoleLog("Stop scan ...");
             UpdateBTScanButtonState(false);
 
-            if (bleScanTimeCouroutine != null)
+            if (bleScanTimeCoroutine != null)
             {
-                StopCoroutine(bleScanTimeCouroutine);
-                bleScanTimeCouroutine = null;
+                StopCoroutine(bleScanTimeCoroutine);
+                bleScanTimeCoroutine = null;
             }
         }
         else
@@ -579,7 +579,7 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
             UpdateConsoleLog("Start scan ...");
             UpdateBTScanButtonState(true);
 
-            bleScanTimeCouroutine = StartCoroutine(CheckBleScanTimeOutCoroutine());
+            bleScanTimeCoroutine = StartCoroutine(CheckBleScanTimeOutCoroutine());
         }
     }
 
@@ -825,13 +825,13 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
         m_Handed = PlayerPrefs.GetInt("Handed", 0);
         m_ClubNum = PlayerPrefs.GetInt("ClubNum");
         m_ClubSel = PlayerPrefs.GetInt("ClubSel");
-        bool detecMode = (PlayerPrefs.GetInt("DetecMode", 0) == 1) ? true : false;
+        bool detectMode = (PlayerPrefs.GetInt("DetecMode", 0) == 1) ? true : false;
 
-        if(detecMode && m_DRANOFENConnector.IsConnected)
+        if(detectMode && m_DRANOFENConnector.IsConnected)
         {
             m_DRANOFENConnector.SetClub(m_Handed, m_ClubSel, m_ClubNum);
         }
-        else if(!detecMode)
+        else if(!detectMode)
         {
             m_DRANOFENConnector.Detect(0);
         }

@@ -15,11 +15,11 @@ using Velsalio.Services;
 /// </summary>
 public class GSProShotMessage : IGSProMessageHandler
 {
-    private CancellationTokenSource m_CanlleationToken = new CancellationTokenSource();
+    private CancellationTokenSource m_CancellationToken = new CancellationTokenSource();
     private ShotData m_ShotData;
     private GSProConnector m_GSProConnector;
 
-    public GSProShotMessage(GSProConnector connector, BalllData ballData, int shotNumber)
+    public GSProShotMessage(GSProConnector connector, BallData ballData, int shotNumber)
     {
         m_GSProConnector = connector;
         m_GSProConnector.AddHandler(this);
@@ -57,7 +57,7 @@ public class GSProShotMessage : IGSProMessageHandler
         if (code == 200)
         {
             m_GSProConnector.RemoveHandler(this);
-            m_CanlleationToken.Cancel();
+            m_CancellationToken.Cancel();
         }
     }
 
@@ -65,7 +65,7 @@ public class GSProShotMessage : IGSProMessageHandler
     {
     }
 
-    public void OnTCPCOnnectionStateChanged(bool isConnected)
+    public void OnTCPConnectionStateChanged(bool isConnected)
     {
     }
 
@@ -80,7 +80,7 @@ public class GSProShotMessage : IGSProMessageHandler
             m_GSProConnector.SendMessage(m_ShotData);
         }
 
-        WaitForResponse(m_CanlleationToken.Token);
+        WaitForResponse(m_CancellationToken.Token);
     }
 
     /// <summary>

@@ -230,7 +230,7 @@ public class JobTests
         using App app = new App();
         app.ConnectSensor();
         app.Sim.Execute("busy 2");
-        new GSProShotMessage(app.Scene.GSPro, new BalllData { Speed = 120 }, 9).Send();
+        new GSProShotMessage(app.Scene.GSPro, new BallData { Speed = 120 }, 9).Send();
         int Copies() => app.Sim.Received.Count(m => (int)m["ShotNumber"] == 9);
         app.Until(() => Copies() == 3);
         app.Run(1);

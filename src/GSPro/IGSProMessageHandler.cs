@@ -5,7 +5,7 @@ namespace GSPro
     /// </summary>
     public interface IGSProMessageHandler
     {
-        void OnTCPCOnnectionStateChanged(bool isConnected);
+        void OnTCPConnectionStateChanged(bool isConnected);
 
         // Code 201.
         void OnPlayerInfoMessage(Player player);

@@ -10,13 +10,13 @@ namespace GSPro
         public string Units { get; set; }
         public int ShotNumber { get; set; }
         public string APIversion { get; set; }
-        public BalllData BallData { get; set; }
+        public BallData BallData { get; set; }
         public ClubData ClubData { get; set; }
         public ShotDataOptions ShotDataOptions { get; set; }
     }
 
     // Speed in mph, angles in degrees, spins in rpm.
-    public class BalllData
+    public class BallData
     {
         public float Speed { get; set; }
         public float SpinAxis { get; set; }
