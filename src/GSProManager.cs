@@ -825,7 +825,7 @@ public class GSProManager : MonoBehaviour, IGSProMessageHandler, IDorvoRixBLEMes
         m_Handed = PlayerPrefs.GetInt("Handed", 0);
         m_ClubNum = PlayerPrefs.GetInt("ClubNum");
         m_ClubSel = PlayerPrefs.GetInt("ClubSel");
-        bool detectMode = (PlayerPrefs.GetInt("DetecMode", 0) == 1) ? true : false;
+        bool detectMode = PlayerPrefs.GetInt("DetecMode", 0) == 1;
 
         if(detectMode && m_DRANOFENConnector.IsConnected)
         {
