@@ -16,7 +16,7 @@ public class JobTests
         keys.Select(key => (double)message[part][key]).ToArray();
 
     [Fact]
-    public void J1_StartLoadsTheGSProSceneAndConnectsWithoutAClick()
+    public void StartLoadsTheGSProSceneAndConnectsWithoutAClick()
     {
         using App app = new App();
         Assert.Equal((1086, 520), (Screen.width, Screen.height));
@@ -25,7 +25,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J2_WithoutGSProTheButtonIsShownConnectsLaterAndComesBackOnADrop()
+    public void WithoutGSProTheButtonIsShownConnectsLaterAndComesBackOnADrop()
     {
         using App app = new App(gspro: false);
         Assert.StartsWith("GSPro:    circle red, button \"Connect\" shown enabled", Program.DescribeScreen());
@@ -39,7 +39,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J3_ScanGivesUpAfter10SecondsOrListsEachSensorOnce()
+    public void ScanGivesUpAfter10SecondsOrListsEachSensorOnce()
     {
         using App app = new App(gspro: false);
         Program.Execute("power off");
@@ -57,7 +57,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J4_SensorConnectsAnnouncesItselfDisconnectsOrFails()
+    public void SensorConnectsAnnouncesItselfDisconnectsOrFails()
     {
         using App app = new App();
         app.ConnectSensor();
@@ -82,7 +82,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J5_ReadinessIsSentAloneAndTheSoundPlaysOncePerArming()
+    public void ReadinessIsSentAloneAndTheSoundPlaysOncePerArming()
     {
         using App app = new App();
         app.ConnectSensor();
@@ -105,7 +105,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J6_ShotIsSentInMphWithSignsFlippedAndResentOnA5xxBeforeItsAck()
+    public void ShotIsSentInMphWithSignsFlippedAndResentOnA5xxBeforeItsAck()
     {
         using App app = new App();
         app.ConnectSensor();
@@ -125,7 +125,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J7_ClubDataIsSent()
+    public void ClubDataIsSent()
     {
         using App app = new App();
         app.ConnectSensor();
@@ -135,7 +135,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J8_BatteryLevelSetsTextCoverAndChargingSprite()
+    public void BatteryLevelSetsTextCoverAndChargingSprite()
     {
         using App app = new App(gspro: false);
         app.ConnectSensor();
@@ -151,7 +151,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J9_PlayerInfoSetsTheClubOnlyOnAChange()
+    public void PlayerInfoSetsTheClubOnlyOnAChange()
     {
         using App app = new App();
         foreach (string player in new[] { "RH DR 250", "RH DR 250", "RH XX 250", "RH I7 0", "LH DR 250", "RH PT 5" })
@@ -164,7 +164,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J10_DetectionStartsAfterTheReadySignalAndStopsAtRoundEnd()
+    public void DetectionStartsAfterTheReadySignalAndStopsAtRoundEnd()
     {
         using App app = new App();
         Stopwatch clock = Stopwatch.StartNew();
@@ -176,7 +176,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J11_QuitClosesTheSocketAndDisconnectsTheSensor()
+    public void QuitClosesTheSocketAndDisconnectsTheSensor()
     {
         using App app = new App();
         app.ConnectSensor();
@@ -186,7 +186,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J12_SwingStickModeMirrorsTheSelectorAndSwitchesThePutter()
+    public void SwingStickModeMirrorsTheSelectorAndSwitchesThePutter()
     {
         using App app = new App();
         app.Sim.Execute("player RH DR 250");
@@ -204,7 +204,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J13_StateIsSavedAndRestored()
+    public void StateIsSavedAndRestored()
     {
         using App app = new App();
         app.ConnectSensor();
@@ -225,7 +225,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J14_ShotMessageIsResentUntilA200()
+    public void ShotMessageIsResentUntilA200()
     {
         using App app = new App();
         app.ConnectSensor();
@@ -238,7 +238,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J15_TheDeviceIsReportedOnceBothAreConnected()
+    public void TheDeviceIsReportedOnceBothAreConnected()
     {
         using App app = new App();
         using StatsHttpServer stats = new StatsHttpServer(app.StatsPort);
@@ -250,7 +250,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J16_FirmwareFlagsFollowTheVersions()
+    public void FirmwareFlagsFollowTheVersions()
     {
         FirmwareVersion lm15 = new FirmwareVersion("2.0", "1.5.99"), lm16 = new FirmwareVersion("2.0", "1.6.18"), lm18 = new FirmwareVersion("2.0", "1.8.23");
         lm16.SetOSVersion("1.1");
